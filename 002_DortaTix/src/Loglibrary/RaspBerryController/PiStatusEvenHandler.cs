@@ -1,0 +1,10 @@
+namespace DortaTix
+{
+    public delegate void PiStatusEvenHandler(object tSender, PiStatusEventArgs tArgs);
+
+    public enum eStatusChanged
+    {
+        ePlayStatusChanged,
+        eActiveStatusChanged
+    }
+}
