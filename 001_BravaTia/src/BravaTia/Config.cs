@@ -7,6 +7,7 @@ using GarravanInterface_DataModel.Enum;
 using DortaTix;
 using GarravanInterface_DataModel.Events;
 using GarravanInterface_DataModel.Interface;
+using CommonStrings = GarravanInterface_DataModel.CommonStrings;
 
 namespace BravaTia
 {

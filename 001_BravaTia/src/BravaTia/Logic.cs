@@ -436,7 +436,7 @@ namespace BravaTia
         {
             switch (targs.StatusChanged)
             {
-                case eStatusChanged.PiIsActive:
+                case eStatusChanged.PiActive:
                     FireOnNewControl(targs.Value ? new ControlEventArgs(eControls.PiActivated) : new ControlEventArgs(eControls.PiDeactivated));
                     break;
                 case eStatusChanged.PiPlay:

@@ -464,12 +464,12 @@ namespace BravaTia
 
                 HandleConfig(XMLHelper.FirstChild(tIBusMessageNode, "Data", ref iBusMessageDataNode), "Data", iBusMessageDataNode);
 
+                conditionMessageData = new List<byte>();
                 foreach (XmlNode iBusMessageData in iBusMessageDataNode)
                 {
                     byte tByte = new byte();
 
                     // Wie Krank ist das denn? der Parser ist so kaputt. das isn Witz.
-                    conditionMessageData = new List<byte>();
 
                     tByte = 0x00;
                     XMLHelper.Read(iBusMessageData, "Dst", ref tByte);

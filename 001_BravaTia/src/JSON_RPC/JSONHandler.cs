@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 
 using GarravanInterface_DataModel;
+using GarravanInterface_DataModel.Enum;
 using GarravanInterface_DataModel.Events;
 using GarravanInterface_DataModel.JSON;
 
@@ -41,6 +42,7 @@ namespace BravaTia.JSON_RPC
 
         public void SendResponse(string response)
         {
+            _jsonServer.SendResponse(response);
         }
 
         #region [--EventHandler--]

@@ -156,7 +156,7 @@ namespace DortaTix
             _restartOpenBmServerSemaphore = true;
             if (_online)
             {
-                ExecuteCommand("pkill openbm-gatway");  
+                ExecuteCommand("pkill openbm-gateway");  
                 Thread.Sleep(100);
                 ExecuteCommand("nohup /home/GarravanInterface/OpenBmServer/openbm-gateway-run > /dev/null 2>&1 &");
             }

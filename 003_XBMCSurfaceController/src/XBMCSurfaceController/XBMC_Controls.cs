@@ -145,7 +145,7 @@ namespace GarnoNia
             var cRes = mCommunicator.Request("\"Player.GetItem\", \"params\": { \"properties\": [\"title\", \"album\", \"artist\", \"duration\", \"thumbnail\", \"file\", \"fanart\", \"streamdetails\"], \"playerid\": 0 }, \"id\": \"AudioGetItem\"}", true);
             if (ContainsError(cRes)) return false;
 
-            tMediaInfo.Artist = GetSubstring(cRes, "album\":\"", "\",\"artist");
+            tMediaInfo.Artist = GetSubstring(cRes, "artist\":[\"", "\"]");
             tMediaInfo.Title = GetSubstring(cRes, "title\":\"", "\",\"type");
             tMediaInfo.Album = GetSubstring(cRes, "album\":\"", "\",\"artist");
 

@@ -1,7 +1,9 @@
 using System;
 using System.Net;
+using System.Text;
 
 using GarravanInterface_DataModel;
+using GarravanInterface_DataModel.Enum;
 using GarravanInterface_DataModel.Events;
 
 namespace BravaTia.JSON_RPC
@@ -10,6 +12,7 @@ namespace BravaTia.JSON_RPC
     {
         public string               CLASS_NAME;
         private Action<LogMessage>  _writeLogFile;
+        private HttpListenerContext _context;
 
         public JSONServer(Action<LogMessage> writeLogFile)
         {
@@ -42,8 +45,9 @@ namespace BravaTia.JSON_RPC
             var methodeName = CLASS_NAME + ".ListenerCallback";
             var listener    = (HttpListener)Result.AsyncState;
             var context     = listener.EndGetContext(Result);
+            _context        = context;
             
-            String url      = context.Request.Url.ToString();
+            String url      = WebUtility.UrlDecode(context.Request.RawUrl);
 
             _writeLogFile(new LogMessage("got new Message: '" + url + "'", eLogLvl.Verbose, methodeName));
             var jsonReguest = JSONHelper.JsonRequest(url);
@@ -51,8 +55,16 @@ namespace BravaTia.JSON_RPC
             {
                 FireOnNewJSONRequest(new JSONEventArgs(jsonReguest));
             }
+            context.Response.Close();
 
             listener.BeginGetContext(ListenerCallback, listener);
+        }
+
+        /// <summary> writes the reply to the request being handled </summary>
+        public void SendResponse(string response)
+        {
+            var tBuffer = Encoding.UTF8.GetBytes(response);
+            _context.Response.OutputStream.Write(tBuffer, 0, tBuffer.Length);
         }
 
         public event JSONEventHandler OnNewJSONRequest;

@@ -4,7 +4,7 @@ namespace DortaTix
 
     public enum eStatusChanged
     {
-        ePlayStatusChanged,
-        eActiveStatusChanged
+        PiPlay,
+        PiActive
     }
 }

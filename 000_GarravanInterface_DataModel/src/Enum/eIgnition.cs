@@ -1,0 +1,11 @@
+namespace GarravanInterface_DataModel.Enum
+{
+    public enum eIgnition
+    {
+        KeyOff, Off = KeyOff,
+        KeyAccessory,
+        KeyRun,
+        KeyStart,
+        GMTOff
+    }
+}

@@ -1,0 +1,9 @@
+namespace GarravanInterface_DataModel.Enum
+{
+    public enum ePrio
+    {
+        Low,
+        High,
+        NORMAL = Low
+    }
+}

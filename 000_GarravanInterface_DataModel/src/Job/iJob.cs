@@ -1,0 +1,7 @@
+namespace GarravanInterface_DataModel.Job
+{
+    public interface iJob
+    {
+        string WorkingInfo { get; }
+    }
+}
