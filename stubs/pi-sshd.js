@@ -1,5 +1,5 @@
 // Stand-in for the Raspberry Pi's sshd (the Pi is a device): a real SSH server on npm's ssh2 that runs nothing.
-// Accepts the user and root logins that the settings name (PiUser, PiRoot), prints "user: command" for each command
+// Accepts the user and root logins that the settings name (PiUser, PiRoot) and prints each; prints "user: command" for each command
 // and answers exit status 0. Usage: node pi-sshd.js [settings.xml]; listens on the settings' SSHAddress, port 22.
 const fs = require('fs');
 const { Server, utils } = require('ssh2');
@@ -18,6 +18,7 @@ new Server({ hostKeys: [utils.generateKeyPairSync('ed25519').private] }, (client
     const ok = ctx.method === 'password' && logins.some((l) => l.user === ctx.username && l.password === ctx.password);
     if (!ok) return ctx.reject(['password']);
     user = ctx.username;
+    console.log(`${user} logged in`);
     ctx.accept();
   });
   client.on('session', (accept) => {
