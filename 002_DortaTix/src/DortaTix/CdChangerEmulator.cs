@@ -552,6 +552,7 @@ namespace DortaTix
             var networkStream = p.NetorkStream;
             //get Length
             int BytesRead = p.NetorkStream.EndRead(asyncResult);
+            if (BytesRead == 0) return; // the gateway closed the stream: the next ping fails and reconnects
             if (BytesRead == p.NumberOfBytesToRead)
             {
                 iIBusMessage msgFromOpenHeader = IBusOpenBMConverter.GetMessageFromOpenHeader(p.Buffer);

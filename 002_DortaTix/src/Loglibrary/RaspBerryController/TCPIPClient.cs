@@ -240,6 +240,7 @@ namespace DortaTix
             var _rMsg = (AsyncIBusMessageResult) asyncResult.AsyncState;
             var _netorkStream = _rMsg.NetorkStream;
             var _nBytesRead = _rMsg.NetorkStream.EndRead(asyncResult);
+            if (_nBytesRead == 0) return; // the gateway closed the stream: the next ping fails and reconnects
             if (_nBytesRead == _rMsg.NumberOfBytesToRead)
             {
                 var _iBusMessage = IBusOpenBMConverter.GetMessageFromOpenHeader(_rMsg.Buffer);
