@@ -45,11 +45,13 @@ namespace GarravanInterface.Tests
         [Fact]
         public void ChangerOnlineWithIgnitionOn_WritesTheWelcomeMessage()
         {
-            // ignition off and car locked: the changer goes offline
+            // ignition off and car locked: the changer goes offline (and the lock plays the light show)
+            var tLockMark = _program.Gateway.Count;
             _program.Car("00 BF 72 22", "80 BF 11 00", "00 BF 72 12", "00 BF 72 22", "80 BF 11 01");
             var tMark = _program.Gateway.Count;
             _program.Car("68 18 38 00 00");
             _program.Gateway.WaitFor(tMark, "68 80 23 62 30 07 57 65 6C 63 6F 6D 65 20 74 6F 20 47 61 72 72 61 76 61 6E", 1, 15000);
+            _program.Gateway.WaitFor(tLockMark, "3F D0 9F");
         }
 
         [Fact]

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Linq;
+using System.Threading;
 using GarravanInterface_DataModel;
 using GarravanInterface_DataModel.Action;
 using GarravanInterface_DataModel.CarModel;
@@ -71,6 +72,7 @@ namespace BravaTia
 
             #region worker IBus incomming message
 
+            ThreadPool.SetMinThreads(32, 32); // the workers (log, surface controls, scrolling, waits) hold pool threads: else a finished worker stays busy and new messages wait
             _iBusMessageFromCarForControlQueue = new Queue<iIBusMessage>();
             _workerRecievedMessage = new BackgroundWorker {WorkerSupportsCancellation = true};
             _workerRecievedMessage.DoWork += _workerRecievedMessage_DoWork;
