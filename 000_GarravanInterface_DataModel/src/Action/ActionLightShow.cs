@@ -6,7 +6,7 @@ using GarravanInterface_DataModel.Job;
 
 namespace GarravanInterface_DataModel.Action
 {
-    /// <summary> blinks left, right, left, right when the car is opened or closed, as set </summary>
+    /// <summary> blinks left, right, left, right when the car is opened or closed, as set (the turn that ActionExpandMirrors watches) </summary>
     public class ActionLightShow : ActionExpandMirrors
     {
         private readonly int _enableTimeFactor;
