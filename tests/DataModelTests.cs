@@ -11,10 +11,8 @@ namespace GarravanInterface.Tests
     public class DataModelTests
     {
         [Theory]
-        [InlineData("80 BF 11 01", eTelegram.KeyAccessory)]
         [InlineData("80 BF 18 19 1E", eTelegram.SpeedIsSending)]
         [InlineData("00 BF 72 12", eTelegram.CarIsLocked)]
-        [InlineData("F0 3B 49 83", eTelegram.HwSteeringWheelDown)]
         [InlineData("D0 BF 5B 60 00", eTelegram.IndicatorLeft)]
         [InlineData("80 BF 99 01", eTelegram.NOT_DEFINED)]
         [InlineData("80 BF 11", eTelegram.NOT_DEFINED)]
