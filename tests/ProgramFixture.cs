@@ -66,15 +66,18 @@ namespace GarravanInterface.Tests
             {
                 tRoot = Path.GetDirectoryName(tRoot.TrimEnd('/'));
             }
-            _process = Process.Start(new ProcessStartInfo("node", Path.Combine(tRoot, "stubs", script)) { RedirectStandardOutput = true });
-            _process.OutputDataReceived += (tSender, tArgs) =>
+            _process = Process.Start(new ProcessStartInfo("node", Path.Combine(tRoot, "stubs", script)) { RedirectStandardOutput = true, RedirectStandardError = true });
+            DataReceivedEventHandler tKeep = (tSender, tArgs) =>
             {
                 lock (_lines)
                 {
                     if (tArgs.Data != null) _lines.Add(tArgs.Data);
                 }
             };
+            _process.OutputDataReceived += tKeep;
+            _process.ErrorDataReceived += tKeep;
             _process.BeginOutputReadLine();
+            _process.BeginErrorReadLine();
             WaitFor(0, "listening");
         }
 
