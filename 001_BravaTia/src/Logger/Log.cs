@@ -1,5 +1,5 @@
 using System;
-using System.Collections.Generic;
+using System.Collections.Concurrent;
 using System.IO;
 using System.Linq;
 using System.Threading;
@@ -10,7 +10,7 @@ namespace BravaTia
 {
     internal class Log
     {
-        private readonly Queue<LogMessage> mLogMessageQueue;
+        private readonly ConcurrentQueue<LogMessage> mLogMessageQueue;
         private readonly System.ComponentModel.BackgroundWorker mWorker;
         private bool _semaphoreWriteLogText;
         private bool _semaphoreAddLogText;
@@ -64,7 +64,7 @@ namespace BravaTia
                 File.Delete(_logFileName);
             }
             _semaphoreWriteLogText = false;
-            mLogMessageQueue = new Queue<LogMessage>();
+            mLogMessageQueue = new ConcurrentQueue<LogMessage>();
 
             mWorker = new System.ComponentModel.BackgroundWorker
                       {
@@ -153,11 +153,7 @@ namespace BravaTia
             while (!mWorker.CancellationPending)
             {
                 LogMessage tLogMessage;
-                if (mLogMessageQueue.Count > 0)
-                {
-                    tLogMessage = mLogMessageQueue.Dequeue();
-                }
-                else
+                if (!mLogMessageQueue.TryDequeue(out tLogMessage))
                 {
                     Thread.Sleep(5);
                     continue;
