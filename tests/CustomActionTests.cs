@@ -1,4 +1,7 @@
+using System.Reflection;
 using System.Threading;
+using System.Xml;
+using BravaTia;
 using Xunit;
 
 namespace GarravanInterface.Tests
@@ -50,6 +53,15 @@ namespace GarravanInterface.Tests
             Assert.DoesNotContain(_program.Gateway.LinesSince(tMark), x => x.Contains(SENT));
             _program.Car(RT);
             _program.Gateway.WaitFor(tMark, SENT);
+        }
+
+        [Fact]
+        public void RawDataWithoutData_IsNotWellFormed()
+        {
+            var tDoc = new XmlDocument();
+            tDoc.LoadXml("<IBusMessage><RawData /><Src>0x50</Src><Dst>0xC8</Dst><CustomName>MFL RT</CustomName></IBusMessage>");
+            var tArgs = new object[] { tDoc.DocumentElement, null };
+            Assert.False((bool)typeof(ActionMarkler).GetMethod("GetIBusMessageFromXMLNode", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(new ActionMarkler(), tArgs));
         }
     }
 }

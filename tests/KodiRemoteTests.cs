@@ -1,4 +1,7 @@
+using System.IO;
+using System.Reflection;
 using System.Threading;
+using BravaTia;
 using GarnoNia;
 using GarravanInterface_DataModel;
 using GarravanInterface_DataModel.Enum;
@@ -79,6 +82,34 @@ namespace GarravanInterface.Tests
             var tMediaInfo = new MediaInfo();
             Assert.True(tControls.GetCurrentAudioPlayItem(ref tMediaInfo));
             Assert.Equal(new[] { "Miles Davis", "Kind of Blue", "So What" }, new[] { tMediaInfo.Artist, tMediaInfo.Album, tMediaInfo.Title });
+        }
+
+        [Fact]
+        public void LogThatCannotMoveOn_GoesOnOnceItCan()
+        {
+            const BindingFlags PRIVATE = BindingFlags.NonPublic | BindingFlags.Instance;
+            var tLogger = typeof(Logic).GetField("_logger", PRIVATE).GetValue(typeof(cXBMCSurfaceController).GetField("mLogic", PRIVATE).GetValue(_program.Controller));
+            var tBackUp = (string)tLogger.GetType().GetField("_pathLogBackUp", PRIVATE).GetValue(tLogger);
+            File.Delete(tBackUp);
+            Directory.CreateDirectory(tBackUp);
+            ((System.Timers.Timer)tLogger.GetType().GetField("_timerSaveFile", PRIVATE).GetValue(tLogger)).Stop();
+            _program.Car("80 BF 99 05");
+            Directory.Delete(tBackUp);
+            _program.Car("80 BF 99 06");
+
+            var tFound = false;
+            for (var i = 0; i < 50 && !tFound; i++)
+            {
+                Thread.Sleep(100);
+                try
+                {
+                    tFound = File.ReadAllText("/home/GarravanInterface/Log/GarravanInterface.log").Contains("80 BF 99 06") || File.ReadAllText(tBackUp).Contains("80 BF 99 06");
+                }
+                catch (IOException)
+                {
+                }
+            }
+            Assert.True(tFound);
         }
     }
 }

@@ -244,6 +244,7 @@ namespace BravaTia
             catch (Exception )
             {
                 _logList.Add(new LogMessage("cant find Logfile @ " + CommonStrings.cStrings.ConfigFilePath, eLogLvl.Error, clasName));
+                _carModel = new BMWe39();
                 return;
             }
             var xmlnodeListBravaTia  = xmlDoc.GetElementsByTagName("garravan.interface.logic").Item(0);

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text;
@@ -15,8 +16,9 @@ namespace BravaTia
     {
         private readonly string CLASS_NAME;
         private int _scrollTime;
-        private Queue<string> _stringToSendQueue = new Queue<string>();
+        private ConcurrentQueue<string> _stringToSendQueue = new ConcurrentQueue<string>();
         private BackgroundWorker _worker;
+        private readonly object _workerLock = new object();
         
         /// <param name="writeLogFile">Action for Logfile</param>
         /// <param name="addJobToQueue">Action for Joblist</param>
@@ -38,6 +40,7 @@ namespace BravaTia
             _worker.WorkerReportsProgress    = true;
             _worker.ProgressChanged         += Worker_ProgressChanged;
             _worker.RunWorkerCompleted      += Worker_RunWorkerCompleted;
+            _worker.RunWorkerCompleted      += _worker_RunWorkerCompleted;
 
             WriteLogFile(new LogMessage("Instance", eLogLvl.Verbose, methodeName));
         }
@@ -54,9 +57,9 @@ namespace BravaTia
             var methodeName = CLASS_NAME + "._worker_DoWork";
             const int maxMessageLenght = 19; //20 Char, one is the Separator between
             (sender as BackgroundWorker).ReportProgress(0, new LogMessage("start",eLogLvl.Trace , methodeName));
-            while (_stringToSendQueue.Count > 0)
+            string item;
+            while (_stringToSendQueue.TryDequeue(out item))
             {
-                var item = _stringToSendQueue.Dequeue();
                 var sendMessageBytes = new List<byte>();
                 while( item.Count() > maxMessageLenght)
                 {
@@ -93,10 +96,25 @@ namespace BravaTia
             }
             value += " ";//each Message have to end with space
             WriteLogFile(new LogMessage(String.Format("have to send string: '{0}'",value), eLogLvl.Trace, methodeName));
-            _stringToSendQueue.Enqueue(value);
-            if (!_worker.IsBusy)
+            lock (_workerLock)
             {
-                _worker.RunWorkerAsync();
+                _stringToSendQueue.Enqueue(value);
+                if (!_worker.IsBusy)
+                {
+                    _worker.RunWorkerAsync();
+                }
+            }
+        }
+
+        /// <summary> starts over for a string that came while the worker was finishing its loop </summary>
+        void _worker_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
+        {
+            lock (_workerLock)
+            {
+                if (!_stringToSendQueue.IsEmpty && !_worker.IsBusy)
+                {
+                    _worker.RunWorkerAsync();
+                }
             }
         }
 

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Linq;
@@ -25,8 +26,9 @@ namespace BravaTia
         private readonly CdChangerEmulator _cdChangerEmulator;
         private LogicTest _logicTest;
         private IkeMessageFactory _messageFactory;
-        private readonly Queue<iIBusMessage> _iBusMessageFromCarForControlQueue;
-        private readonly Queue<iIBusMessage> _iBusMessageFromCarForCustomActionsQueue;
+        private readonly ConcurrentQueue<iIBusMessage> _iBusMessageFromCarForControlQueue;
+        private readonly ConcurrentQueue<iIBusMessage> _iBusMessageFromCarForCustomActionsQueue;
+        private readonly object _workerLock = new object();
         private readonly Log _logger;
         private readonly BackgroundWorker _workerRecievedMessage;
         private readonly BackgroundWorker _workerCustomAction;
@@ -42,6 +44,7 @@ namespace BravaTia
             {
                 if (_cdChangerOnline == value) return;
                 _cdChangerOnline = value;
+                if (!value) return;
 
                 WriteLogFile(new LogMessage("CdChanger says 'Im ready' -->", eLogLvl.TRACE, CLASS_NAME + ".PROPCdChangerOnline"));
 
@@ -73,12 +76,12 @@ namespace BravaTia
             #region worker IBus incomming message
 
             ThreadPool.SetMinThreads(32, 32); // the workers (log, surface controls, scrolling, waits) hold pool threads: else a finished worker stays busy and new messages wait
-            _iBusMessageFromCarForControlQueue = new Queue<iIBusMessage>();
+            _iBusMessageFromCarForControlQueue = new ConcurrentQueue<iIBusMessage>();
             _workerRecievedMessage = new BackgroundWorker {WorkerSupportsCancellation = true};
             _workerRecievedMessage.DoWork += _workerRecievedMessage_DoWork;
             _workerRecievedMessage.RunWorkerCompleted += _worker_RunWorkerCompleted;
 
-            _iBusMessageFromCarForCustomActionsQueue = new Queue<iIBusMessage>();
+            _iBusMessageFromCarForCustomActionsQueue = new ConcurrentQueue<iIBusMessage>();
             _workerCustomAction = new BackgroundWorker();
             _workerCustomAction.DoWork += WorkerCustomAction_DoWork;
             _workerCustomAction.RunWorkerCompleted += _worker_RunWorkerCompleted;
@@ -172,10 +175,9 @@ namespace BravaTia
         {
             const string tMethodeName = "HI_Logic.Recieve:";
 
-            while (0 < _iBusMessageFromCarForControlQueue.Count)
+            iIBusMessage tTempMes;
+            while (_iBusMessageFromCarForControlQueue.TryDequeue(out tTempMes))
             {
-                var tTempMes = _iBusMessageFromCarForControlQueue.Dequeue();
-
                 if (tTempMes == null) continue;
 
                 var tLogMessage = @"HI new Message: " + tTempMes.TelegramEnum + " " + tTempMes.MessageString;
@@ -369,9 +371,9 @@ namespace BravaTia
 
         private void WorkerCustomAction_DoWork(object sender, DoWorkEventArgs e)
         {
-            while (0 < _iBusMessageFromCarForCustomActionsQueue.Count)
+            iIBusMessage tTempMes;
+            while (_iBusMessageFromCarForCustomActionsQueue.TryDequeue(out tTempMes))
             {
-                var tTempMes = _iBusMessageFromCarForCustomActionsQueue.Dequeue();
 
                 if (_customActionList != null)
                     foreach (var tAction in _customActionList)
@@ -418,6 +420,14 @@ namespace BravaTia
 
             var tMethodeName = CLASS_NAME + ".Worker_RunWorkerCompleted";
 
+            lock (_workerLock) // a message that came while the worker was finishing its loop
+            {
+                if (!_iBusMessageFromCarForControlQueue.IsEmpty && !_workerRecievedMessage.IsBusy)
+                    _workerRecievedMessage.RunWorkerAsync();
+                if (!_iBusMessageFromCarForCustomActionsQueue.IsEmpty && !_workerCustomAction.IsBusy)
+                    _workerCustomAction.RunWorkerAsync();
+            }
+
             if (e.Cancelled)
             {
                 WriteLogFile(new LogMessage(@"canceled Worker", eLogLvl.WARNING, tMethodeName));
@@ -455,15 +465,18 @@ namespace BravaTia
 
         private void _hardwareController_OnNewIBusMessage(object sender, IBusMessageEventArgs targs)
         {
-            _iBusMessageFromCarForControlQueue.Enqueue(targs.IBusMessage);
+            lock (_workerLock)
+            {
+                _iBusMessageFromCarForControlQueue.Enqueue(targs.IBusMessage);
 
-            if (!_workerRecievedMessage.IsBusy)
-                _workerRecievedMessage.RunWorkerAsync();
+                if (!_workerRecievedMessage.IsBusy)
+                    _workerRecievedMessage.RunWorkerAsync();
 
-            _iBusMessageFromCarForCustomActionsQueue.Enqueue(targs.IBusMessage);
+                _iBusMessageFromCarForCustomActionsQueue.Enqueue(targs.IBusMessage);
 
-            if(!_workerCustomAction.IsBusy)
-                _workerCustomAction.RunWorkerAsync();
+                if(!_workerCustomAction.IsBusy)
+                    _workerCustomAction.RunWorkerAsync();
+            }
         }
 
         #region SurfaceControl

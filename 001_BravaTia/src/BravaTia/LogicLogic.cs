@@ -464,16 +464,19 @@ namespace BravaTia
 
                 HandleConfig(XMLHelper.FirstChild(tIBusMessageNode, "Data", ref iBusMessageDataNode), "Data", iBusMessageDataNode);
 
-                conditionMessageData = new List<byte>();
-                foreach (XmlNode iBusMessageData in iBusMessageDataNode)
+                if (iBusMessageDataNode != null) // without Data the message is not well formed
                 {
-                    byte tByte = new byte();
+                    conditionMessageData = new List<byte>();
+                    foreach (XmlNode iBusMessageData in iBusMessageDataNode)
+                    {
+                        byte tByte = new byte();
 
-                    // Wie Krank ist das denn? der Parser ist so kaputt. das isn Witz.
+                        // Wie Krank ist das denn? der Parser ist so kaputt. das isn Witz.
 
-                    tByte = 0x00;
-                    XMLHelper.Read(iBusMessageData, "Dst", ref tByte);
-                    conditionMessageData.Add(tByte);
+                        tByte = 0x00;
+                        XMLHelper.Read(iBusMessageData, "Dst", ref tByte);
+                        conditionMessageData.Add(tByte);
+                    }
                 }
 
                 #region CheckObjAndBuildNewObject

@@ -192,29 +192,34 @@ namespace BravaTia
             }
 
             _semaphoreWriteLogText = true;
+            try
+            {
+                if (logMessage.LogText.Length == 0)
+                {
+                    _semaphoreWriteLogText = false;
+                    return;
+                }
 
-            if (logMessage.LogText.Length == 0)
+                if (!_timerSaveFile.Enabled && File.Exists(_logFileName))
+                {
+                    File.AppendAllText(_pathLogBackUp, File.ReadAllText(_logFileName));
+                    File.WriteAllText(_logFileName, string.Empty);
+                    _timerSaveFile.Start();
+                }
+
+                File.AppendAllText(_logFileName, $"l:\\{logMessage.LogLvl}\\{logMessage.SenderInfo}(0): {logMessage.DateTime:G}.{logMessage.DateTime.Millisecond:D3} ({logMessage.DateTime.Millisecond}) Thread-ID={Thread.CurrentThread.ManagedThreadId} {logMessage.LogText}{Environment.NewLine}");
+
+                var info = new FileInfo(_logFileName);
+
+                if (info.Length > 5242880)//5Mb
+                {
+                    File.WriteAllText(_logFileName, string.Empty);
+                }
+            }
+            finally
             {
                 _semaphoreWriteLogText = false;
-                return;
             }
-
-            if (!_timerSaveFile.Enabled && File.Exists(_logFileName))
-            {
-                File.AppendAllText(_pathLogBackUp, File.ReadAllText(_logFileName));
-                File.WriteAllText(_logFileName, string.Empty);
-                _timerSaveFile.Start();
-            }
-
-            File.AppendAllText(_logFileName, $"l:\\{logMessage.LogLvl}\\{logMessage.SenderInfo}(0): {logMessage.DateTime:G}.{logMessage.DateTime.Millisecond:D3} ({logMessage.DateTime.Millisecond}) Thread-ID={Thread.CurrentThread.ManagedThreadId} {logMessage.LogText}{Environment.NewLine}");
-
-            var info = new FileInfo(_logFileName);
-
-            if (info.Length > 5242880)//5Mb
-            {
-                File.WriteAllText(_logFileName, string.Empty);
-            }
-            _semaphoreWriteLogText = false;
         }
     }
 }

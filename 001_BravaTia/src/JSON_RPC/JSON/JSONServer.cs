@@ -53,7 +53,14 @@ namespace BravaTia.JSON_RPC
             var jsonReguest = JSONHelper.JsonRequest(url);
             if (jsonReguest != null)
             {
-                FireOnNewJSONRequest(new JSONEventArgs(jsonReguest));
+                try
+                {
+                    FireOnNewJSONRequest(new JSONEventArgs(jsonReguest));
+                }
+                catch (Exception ex)
+                {
+                    _writeLogFile(new LogMessage("Error handling '" + url + "': " + ex.Message, eLogLvl.ERROR, methodeName));
+                }
             }
             context.Response.Close();
 
