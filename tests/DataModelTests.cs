@@ -1,4 +1,10 @@
+using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
+using System.Net;
+using System.Net.Sockets;
+using System.Reflection;
+using System.Threading;
 using System.Xml;
 using DortaTix;
 using GarravanInterface_DataModel;
@@ -41,6 +47,36 @@ namespace GarravanInterface.Tests
             Assert.IsType<IBusMessage>(tMessage);
             Assert.Equal(new byte[] { 0x68, 0x18 }, new[] { tMessage.Src, tMessage.Dst });
             Assert.Equal(-1, new AsyncIBusMessageResult(null, tMessage, 0, "").NumberOfBytesToRead);
+        }
+
+        [Fact]
+        public void OpenBMClient_ReadsAMessageSplitAcrossReads()
+        {
+            var tListener = new TcpListener(IPAddress.Loopback, 0);
+            tListener.Start();
+            var tClient = new TcpClient();
+            tClient.Connect(IPAddress.Loopback, ((IPEndPoint)tListener.LocalEndpoint).Port);
+            using (var tGateway = tListener.AcceptTcpClient())
+            {
+                var tOpenBM = new TCPIPClient();
+                GC.SuppressFinalize(tOpenBM);
+                var tReceived = new BlockingCollection<iIBusMessage>();
+                tOpenBM.OnNewIBusMessage += (tSender, tArgs) => tReceived.Add(tArgs.IBusMessage);
+                typeof(TCPIPClient).GetField("_tcpClient", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(tOpenBM, tClient);
+                typeof(TCPIPClient).GetField("_networkStream", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(tOpenBM, tClient.GetStream());
+                typeof(TCPIPClient).GetMethod("StartRecieve", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(tOpenBM, null);
+
+                foreach (var tPart in new[] { new byte[] { 0x68, 0x18, 3, 0, 0 }, new byte[] { 0, 0, 0, 0x38 }, new byte[] { 0x00, 0x00 } })
+                {
+                    tGateway.GetStream().Write(tPart, 0, tPart.Length);
+                    Thread.Sleep(50);
+                    for (var i = 0; i < 100 && tClient.Available > 0; i++) Thread.Sleep(20); // each part is read on its own
+                }
+                iIBusMessage tMessage;
+                Assert.True(tReceived.TryTake(out tMessage, 2000));
+                Assert.Equal("68 18 38 00 00", tMessage.MessageString);
+            }
+            tListener.Stop();
         }
 
         private class Bound : ConfigBase

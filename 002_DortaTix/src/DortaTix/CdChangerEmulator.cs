@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Linq;
@@ -19,7 +20,8 @@ namespace DortaTix
         public event LogEventHandler OnNewLogMessage;
         private const int _clientPingTime = 3000;
         private const int _clientRetryPing = 3;
-        private readonly Queue<iIBusMessage> _recievedIBusMessages = new Queue<iIBusMessage>();
+        private readonly ConcurrentQueue<iIBusMessage> _recievedIBusMessages = new ConcurrentQueue<iIBusMessage>();
+        private readonly object _workerLock = new object();
         private NetworkStream _networkStream;
         private Timer _openBmAliveTimer;
         private readonly string _openBmAdress = Config.OpenBMAddress;
@@ -225,6 +227,7 @@ namespace DortaTix
             {
                 FireOnNewLogMessage(new LogMessage("Car Unlocked --> restart Communication", eLogLvl.Warn,
                     GENERAL_INFO));
+                _counterInit = 0;
                 DoJob(Init());
                 _timerStartCommunication.Start();
             }
@@ -251,6 +254,7 @@ namespace DortaTix
                 _workerRecieveMessage.CancelAsync();
             }
             FireOnNewLogMessage(new LogMessage("Send DisconnectMessage ", eLogLvl.Warn, GENERAL_INFO));
+            mSemaphoreReconnect = true; // no reconnect from the finalizer
             Send(new DisconnectMessage());
         }
 
@@ -298,19 +302,22 @@ namespace DortaTix
 
         private void AddNewRecievedMessage(iIBusMessage tMessage)
         {
-            _recievedIBusMessages.Enqueue(tMessage);
-            if (!_workerRecieveMessage.IsBusy)
+            lock (_workerLock)
             {
-                _workerRecieveMessage.RunWorkerAsync();
+                _recievedIBusMessages.Enqueue(tMessage);
+                if (!_workerRecieveMessage.IsBusy)
+                {
+                    _workerRecieveMessage.RunWorkerAsync();
+                }
             }
         }
 
         private void _workerRecieveMessage_DoWork(object sender, DoWorkEventArgs e)
         {
             var GENERAL_INFO = CLASS_NAME + "._workerRecieveMessage_DoWork";
-            while (0 < _recievedIBusMessages.Count)
+            iIBusMessage msg;
+            while (_recievedIBusMessages.TryDequeue(out msg))
             {
-                var msg = _recievedIBusMessages.Dequeue();
                 if (msg.TelegramEnum == eTelegram.CdcCdStandby ||
                     msg.TelegramEnum == eTelegram.CdcCdStandby ||
                     msg.TelegramEnum == eTelegram.CdcCdPlay ||
@@ -342,7 +349,7 @@ namespace DortaTix
                         _timerSendPlayDelayed.Start();
                         break;
                     case eTelegram.CdcCdPrevious:
-                        _trackCounter--;
+                        if (_trackCounter > 1) _trackCounter--;
                         _timerSendPlayDelayed.Start();
                         break;
                     case eTelegram.DiagReq:
@@ -404,6 +411,13 @@ namespace DortaTix
         private void _worker_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
             var GENERAL_INFO = CLASS_NAME + ".Worker_RunWorkerCompleted";
+            lock (_workerLock) // a message that came while the worker was finishing its loop
+            {
+                if (!_recievedIBusMessages.IsEmpty && !_workerRecieveMessage.IsBusy)
+                {
+                    _workerRecieveMessage.RunWorkerAsync();
+                }
+            }
             if (e.Cancelled)
             {
                 FireOnNewLogMessage(new LogMessage("canceled Worker", eLogLvl.Log, GENERAL_INFO));
@@ -515,6 +529,7 @@ namespace DortaTix
                     new LogMessage(
                         String.Format("No Server available @ {0}:{1} {2} time", _openBmAdress, _openBmPort,
                             _clientRetryCounter), eLogLvl.Error, GENERAL_INFO));
+                mSemaphoreReconnect = false; // the Reconnect that called this tries again
                 Reconnect();
             }
         }
@@ -551,8 +566,19 @@ namespace DortaTix
             var p = (AsyncIBusMessageResult) asyncResult.AsyncState;
             var networkStream = p.NetorkStream;
             //get Length
-            int BytesRead = p.NetorkStream.EndRead(asyncResult);
-            if (BytesRead == 0) return; // the gateway closed the stream: the next ping fails and reconnects
+            int BytesRead;
+            try
+            {
+                BytesRead = p.NetorkStream.EndRead(asyncResult);
+                if (BytesRead == 0) return; // the gateway closed the stream: the next ping fails and reconnects
+                networkStream.ReadExactly(p.Buffer, BytesRead, p.NumberOfBytesToRead - BytesRead); // the rest of a header split across reads
+                BytesRead = p.NumberOfBytesToRead;
+            }
+            catch (Exception e)
+            {
+                FireOnNewLogMessage(new LogMessage("Error EndRead Exception: " + e.Message, eLogLvl.Error, GENERAL_INFO)); // the next ping fails and reconnects
+                return;
+            }
             if (BytesRead == p.NumberOfBytesToRead)
             {
                 iIBusMessage msgFromOpenHeader = IBusOpenBMConverter.GetMessageFromOpenHeader(p.Buffer);
@@ -593,8 +619,21 @@ namespace DortaTix
             {
                 return;
             }
+            var GENERAL_INFO = CLASS_NAME + ".HandleRecievedData";
             var p = (AsyncIBusMessageResult) asyncResult.AsyncState;
-            int BytesRead = p.NetorkStream.EndRead(asyncResult);
+            int BytesRead;
+            try
+            {
+                BytesRead = p.NetorkStream.EndRead(asyncResult);
+                if (BytesRead == 0) return; // the gateway closed the stream: the next ping fails and reconnects
+                p.NetorkStream.ReadExactly(p.Buffer, BytesRead, p.NumberOfBytesToRead - BytesRead); // the rest of data split across reads
+                BytesRead = p.NumberOfBytesToRead;
+            }
+            catch (Exception e)
+            {
+                FireOnNewLogMessage(new LogMessage("Error EndRead Exception: " + e.Message, eLogLvl.Error, GENERAL_INFO)); // the next ping fails and reconnects
+                return;
+            }
             if (BytesRead == p.NumberOfBytesToRead)
             {
                 // enqueue
@@ -648,7 +687,7 @@ namespace DortaTix
             FireOnNewLogMessage(new LogMessage("Send HiOpenBM", eLogLvl.Warn, GENERAL_INFO));
             Send(new HiMessage());
             _networkStream.ReadTimeout = 100;
-            _networkStream.Read(data, 0, data.Length);
+            _networkStream.ReadExactly(data, 0, data.Length);
             int port = (data[5] << 8) + data[4];
             return port;
         }

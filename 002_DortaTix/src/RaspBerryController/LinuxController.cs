@@ -43,12 +43,13 @@ namespace DortaTix
             {
                 _writeLogFile(new LogMessage(string.Format("Init SSH Session to {0} as {1}",
                     Config.SSHAddress,Config.PiUser),Enum.eLogLvl.DEBUG, methodeName));
+                _sshUser.Dispose();
                 _sshUser =
                     new SshClient(Config.SSHAddress, Config.PiUser, Config.PiUserPassword);
-                _sshUser.Connect();
+                TryConnect(_sshUser);
                 while (!_sshUser.IsConnected)
                 {
-                    _sshUser.Connect();
+                    TryConnect(_sshUser);
                     Thread.Sleep(1000);
                     _writeLogFile(new LogMessage(
                         String.Format("Connect UserSession to {0} as {1} faild --try again", Config.SSHAddress,
@@ -62,11 +63,12 @@ namespace DortaTix
             {
                 _writeLogFile(new LogMessage(string.Format("Init SSH Session to {0} as {1}",
                     Config.SSHAddress, Config.PiRootUser), Enum.eLogLvl.DEBUG, methodeName));
+                _sshRoot.Dispose();
                 _sshRoot = new SshClient(Config.SSHAddress, Config.PiRootUser, Config.PiRootUserPassword);
-                _sshRoot.Connect();
+                TryConnect(_sshRoot);
                 while (!_sshRoot.IsConnected)
                 {
-                    _sshRoot.Connect();
+                    TryConnect(_sshRoot);
                     Thread.Sleep(1000);
                     _writeLogFile(new LogMessage(
                         String.Format("Connect RootSession to {0} as {1} faild --try again",
@@ -86,6 +88,18 @@ namespace DortaTix
             }
         }
 
+        /// <summary> a Pi not yet reachable throws: the caller's loop tries again </summary>
+        private static void TryConnect(SshClient tClient)
+        {
+            try
+            {
+                tClient.Connect();
+            }
+            catch (Exception)
+            {
+            }
+        }
+
         private bool ExecuteCommand(string tCommand, bool tAsRoot = false)
         {
             var methodeName = CLASS_NAME + ".ExecuteCommand";
@@ -101,7 +115,7 @@ namespace DortaTix
             {
                 if (_sshRoot.IsConnected)
                 {
-                    _sshRoot.RunCommand(tCommand);
+                    if (_sshRoot.RunCommand(tCommand).ExitStatus != 0) return false;
                 }
                 else
                 {
@@ -110,7 +124,7 @@ namespace DortaTix
             }
             else if (_sshUser.IsConnected)
             {
-                _sshUser.RunCommand(tCommand);
+                if (_sshUser.RunCommand(tCommand).ExitStatus != 0) return false;
             }
             else
             {
@@ -131,7 +145,7 @@ namespace DortaTix
             {
                 return ExecuteCommand("echo '0' > /sys/class/gpio/gpio7/value");
             }
-            Process.Start("sh", "/home/GarravanInterface/Script/ActivatePi");
+            Process.Start("sh", "/home/GarravanInterface/Script/ActivatePi").Dispose();
             return true;
 
         }
@@ -142,7 +156,7 @@ namespace DortaTix
             {
                 return ExecuteCommand("echo '1' > /sys/class/gpio/gpio7/value");
             }
-            Process.Start("sh", "/home/GarravanInterface/Script/DeActivatePi");
+            Process.Start("sh", "/home/GarravanInterface/Script/DeActivatePi").Dispose();
             return true;
         }
 
@@ -154,22 +168,28 @@ namespace DortaTix
                 return;
             }
             _restartOpenBmServerSemaphore = true;
-            if (_online)
+            try
             {
-                ExecuteCommand("pkill openbm-gateway");  
-                Thread.Sleep(100);
-                ExecuteCommand("nohup /home/GarravanInterface/OpenBmServer/openbm-gateway-run > /dev/null 2>&1 &");
+                if (_online)
+                {
+                    ExecuteCommand("pkill openbm-gateway");  
+                    Thread.Sleep(100);
+                    ExecuteCommand("nohup /home/GarravanInterface/OpenBmServer/openbm-gateway-run > /dev/null 2>&1 &");
+                }
+                else
+                {
+                    _writeLogFile(new LogMessage("SSH Session not yet Online --> DoShellCommand",
+                        Enum.eLogLvl.DEBUG, methodeName));
+                    Process.Start("sh", "/home/GarravanInterface/Script/KillOpenBmServer").Dispose();
+                    Thread.Sleep(100);
+                    Process.Start("sh", "/home/GarravanInterface/Script/StartOpenBmServer").Dispose();
+                }
+                Thread.Sleep(200);
             }
-            else
+            finally
             {
-                _writeLogFile(new LogMessage("SSH Session not yet Online --> DoShellCommand",
-                    Enum.eLogLvl.DEBUG, methodeName));
-                Process.Start("sh", "/home/GarravanInterface/Script/KillOpenBmServer");
-                Thread.Sleep(100);
-                Process.Start("sh", "/home/GarravanInterface/Script/StartOpenBmServer");
+                _restartOpenBmServerSemaphore = false;
             }
-            Thread.Sleep(200);
-            _restartOpenBmServerSemaphore = false;
         }
 
 

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Linq;
@@ -20,8 +21,9 @@ namespace DortaTix
         private int _clientRetryCounter = 1;
         private readonly string _openBMAdress = Config.OpenBMAddress;
         private int _openBMPort = 4287;
-        private Queue<JobSendMessage> _jobQueueHighPrio;
-        private Queue<JobSendMessage> _jobQueueLowPrio;
+        private ConcurrentQueue<JobSendMessage> _jobQueueHighPrio;
+        private ConcurrentQueue<JobSendMessage> _jobQueueLowPrio;
+        private readonly object _workerLock = new object();
         private NetworkStream _networkStream;
         private System.Timers.Timer _openBMAliveTimer;
         private Action _restartOpenBMServer;
@@ -44,23 +46,27 @@ namespace DortaTix
                 _worker.CancelAsync();
             }
             FireOnNewLogMessage(new LogMessage("Send DisconnectMessage ", eLogLvl.DEBUG, _mn));
+            mSemaphoreReconnect = true; // no reconnect from the finalizer
             Send(new DisconnectMessage());
         }
 
         public void AddJob(JobSendMessage tJob)
         {
-            if (tJob.Prio == ePrio.Low)
+            lock (_workerLock)
             {
-                _jobQueueLowPrio.Enqueue(tJob);
-            }
-            else if (tJob.Prio == ePrio.High)
-            {
-                _jobQueueHighPrio.Enqueue(tJob);
-            }
+                if (tJob.Prio == ePrio.Low)
+                {
+                    _jobQueueLowPrio.Enqueue(tJob);
+                }
+                else if (tJob.Prio == ePrio.High)
+                {
+                    _jobQueueHighPrio.Enqueue(tJob);
+                }
 
-            if (!_worker.IsBusy)
-            {
-                _worker.RunWorkerAsync();
+                if (!_worker.IsBusy)
+                {
+                    _worker.RunWorkerAsync();
+                }
             }
         }
 
@@ -75,11 +81,11 @@ namespace DortaTix
                 JobSendMessage _tm;
                 if (0 < _jobQueueHighPrio.Count)
                 {
-                    _tm = _jobQueueHighPrio.Dequeue();
+                    _jobQueueHighPrio.TryDequeue(out _tm);
                 }
                 else
                 {
-                    _tm = _jobQueueLowPrio.Dequeue();
+                    _jobQueueLowPrio.TryDequeue(out _tm);
                 }
                 try
                 {
@@ -99,8 +105,8 @@ namespace DortaTix
 
         public void Start(Action tmRestartOpenBMServer)
         {
-            _jobQueueLowPrio = new Queue<JobSendMessage>();
-            _jobQueueHighPrio = new Queue<JobSendMessage>();
+            _jobQueueLowPrio = new ConcurrentQueue<JobSendMessage>();
+            _jobQueueHighPrio = new ConcurrentQueue<JobSendMessage>();
             _openBMAliveTimer = new System.Timers.Timer(_clientPingTime);
             _openBMAliveTimer.Elapsed += mOpenBMAliveTimer_Elapsed;
             _worker = new BackgroundWorker();
@@ -239,8 +245,19 @@ namespace DortaTix
             var _mn = CLASS_NAME + ".HandleRecievedHeader";
             var _rMsg = (AsyncIBusMessageResult) asyncResult.AsyncState;
             var _netorkStream = _rMsg.NetorkStream;
-            var _nBytesRead = _rMsg.NetorkStream.EndRead(asyncResult);
-            if (_nBytesRead == 0) return; // the gateway closed the stream: the next ping fails and reconnects
+            int _nBytesRead;
+            try
+            {
+                _nBytesRead = _rMsg.NetorkStream.EndRead(asyncResult);
+                if (_nBytesRead == 0) return; // the gateway closed the stream: the next ping fails and reconnects
+                _netorkStream.ReadExactly(_rMsg.Buffer, _nBytesRead, _rMsg.NumberOfBytesToRead - _nBytesRead); // the rest of a header split across reads
+                _nBytesRead = _rMsg.NumberOfBytesToRead;
+            }
+            catch (Exception _ex)
+            {
+                FireOnNewLogMessage(new LogMessage("Error EndRead Exception: " + _ex.Message, eLogLvl.ERROR, _mn)); // the next ping fails and reconnects
+                return;
+            }
             if (_nBytesRead == _rMsg.NumberOfBytesToRead)
             {
                 var _iBusMessage = IBusOpenBMConverter.GetMessageFromOpenHeader(_rMsg.Buffer);
@@ -276,8 +293,21 @@ namespace DortaTix
             {
                 return;
             }
+            var _mn = CLASS_NAME + ".HandleRecievedData";
             var _rMsg = (AsyncIBusMessageResult) asyncResult.AsyncState;
-            var _nBytesRead = _rMsg.NetorkStream.EndRead(asyncResult);
+            int _nBytesRead;
+            try
+            {
+                _nBytesRead = _rMsg.NetorkStream.EndRead(asyncResult);
+                if (_nBytesRead == 0) return; // the gateway closed the stream: the next ping fails and reconnects
+                _rMsg.NetorkStream.ReadExactly(_rMsg.Buffer, _nBytesRead, _rMsg.NumberOfBytesToRead - _nBytesRead); // the rest of data split across reads
+                _nBytesRead = _rMsg.NumberOfBytesToRead;
+            }
+            catch (Exception _ex)
+            {
+                FireOnNewLogMessage(new LogMessage("Error EndRead Exception: " + _ex.Message, eLogLvl.ERROR, _mn)); // the next ping fails and reconnects
+                return;
+            }
             var _iBusMessage = _rMsg.IBusMessage;
             if (_nBytesRead == _rMsg.NumberOfBytesToRead)
             {
@@ -335,7 +365,7 @@ namespace DortaTix
             FireOnNewLogMessage(new LogMessage("Send HiOpenBM ", eLogLvl.DEBUG, _mn));
             Send(new HiMessage());
             _networkStream.ReadTimeout = 100;
-            _networkStream.Read(_readBuffer, 0, _readBuffer.Length);
+            _networkStream.ReadExactly(_readBuffer, 0, _readBuffer.Length);
             var _nPort = _readBuffer[5]*256 + _readBuffer[4];
             
             return _nPort;
@@ -348,6 +378,13 @@ namespace DortaTix
         private void _worker_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
             var _mn = CLASS_NAME + ".Worker_RunWorkerCompleted";
+            lock (_workerLock) // a job added while the worker was finishing its loop
+            {
+                if ((!_jobQueueLowPrio.IsEmpty || !_jobQueueHighPrio.IsEmpty) && !_worker.IsBusy)
+                {
+                    _worker.RunWorkerAsync();
+                }
+            }
             if (e.Cancelled)
             {
                 FireOnNewLogMessage(new LogMessage("canceled Worker", eLogLvl.WARNING, _mn));
