@@ -24,7 +24,7 @@ function answer(request) {
       return [{ playerid: 0, playertype: 'internal', type: 'audio' }];
     case 'Player.GetItem': {
       const song = playlist[player.position];
-      return { item: { album: song.album, artist: [song.artist], duration: 0, fanart: '', file: song.file, label: song.title,
+      return { item: { album: song.album, artist: song.artist ? [song.artist] : [], duration: 0, fanart: '', file: song.file, label: song.title,
         thumbnail: '', title: song.title, type: 'song' } };
     }
     case 'GUI.ShowNotification':

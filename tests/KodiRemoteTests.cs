@@ -76,12 +76,28 @@ namespace GarravanInterface.Tests
             var tControls = new XBMC_Controls((tProgress, tLog) => { });
             var tMark = _program.Kodi.Count;
 
-            tControls.ShowUserInfo(new UserInfo { Title = "Garravan", Info = "Hello car", InfoIcon = eLogLvl.INFO, TimeOutTime = 3000 });
+            Assert.True(tControls.ShowUserInfo(new UserInfo { Title = "Garravan", Info = "Hello car", InfoIcon = eLogLvl.INFO, TimeOutTime = 3000 }));
             _program.Kodi.WaitFor(tMark, "notification: Garravan: Hello car");
 
             var tMediaInfo = new MediaInfo();
             Assert.True(tControls.GetCurrentAudioPlayItem(ref tMediaInfo));
             Assert.Equal(new[] { "Miles Davis", "Kind of Blue", "So What" }, new[] { tMediaInfo.Artist, tMediaInfo.Album, tMediaInfo.Title });
+
+            // the playlist's last item has no tags: Kodi answers an empty artist list
+            tMark = _program.Kodi.Count;
+            tControls.DoControl(eControls.PREV);
+            _program.Kodi.WaitFor(tMark, "Player.GoTo");
+            try
+            {
+                Assert.True(tControls.GetCurrentAudioPlayItem(ref tMediaInfo));
+                Assert.Equal(new[] { "", "", "Untagged" }, new[] { tMediaInfo.Artist, tMediaInfo.Album, tMediaInfo.Title });
+            }
+            finally
+            {
+                tMark = _program.Kodi.Count;
+                tControls.DoControl(eControls.NEXT);
+                _program.Kodi.WaitFor(tMark, "Player.GoTo");
+            }
         }
 
         [Fact]

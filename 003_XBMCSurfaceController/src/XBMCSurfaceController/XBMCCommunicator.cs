@@ -44,10 +44,12 @@ namespace GarnoNia
                 {
                     WriteLogFile(new LogMessage("Try Request sync: " + cRequest, eLogLvl.DEBUG, "GarnoNia.cXBMC_Communicator.Request"));
                     cHttpRequest.Timeout = 1000;
-                    var cHttpResponse = (HttpWebResponse)cHttpRequest.GetResponse();
-                    var cSr = new StreamReader(cHttpResponse.GetResponseStream(), Encoding.UTF8);
-                    cAnswer = cSr.ReadToEnd();
-                    cHttpResponse.Close();
+                    using (var cHttpResponse = (HttpWebResponse)cHttpRequest.GetResponse())
+                    using (var cSr = new StreamReader(cHttpResponse.GetResponseStream(), Encoding.UTF8))
+                    {
+                        cAnswer = cSr.ReadToEnd();
+                        cHttpResponse.Close();
+                    }
                     WriteLogFile(new LogMessage("Done Request sync, got: " + cAnswer, eLogLvl.GOOD, "GarnoNia.cXBMC_Communicator.Request"));
                 }
                 else
@@ -57,7 +59,7 @@ namespace GarnoNia
                     cHttpRequest.BeginGetResponse(new AsyncCallback(HandleRecievedData), cHttpRequest);
                 }
             }
-            catch (WebException ex)
+            catch (Exception ex) when (ex is WebException || ex is IOException)
             {
                 WriteLogFile(new LogMessage("Error sending Request " + ex.Message, eLogLvl.ERROR, "GarnoNia.cXBMC_Communicator.Request"));
             }

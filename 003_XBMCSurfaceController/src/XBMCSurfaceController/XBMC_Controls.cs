@@ -122,7 +122,7 @@ namespace GarnoNia
 
         private bool GetActivePlayerId(ref int tId)
         {
-            var cRes = mCommunicator.Request("\"Player.GetActivePlayers\", \"id\": \"AudioGetItem\"}");
+            var cRes = mCommunicator.Request("\"Player.GetActivePlayers\", \"id\": \"AudioGetItem\"}", true);
             return !ContainsError(cRes);
         }
 
@@ -135,7 +135,7 @@ namespace GarnoNia
             cRequest = cRequest + "\"displaytime\":" + tUserInfo.TimeOutTime;
             cRequest = cRequest + "},\"id\":0}";
 
-            var cRes = mCommunicator.Request(cRequest);
+            var cRes = mCommunicator.Request(cRequest, true);
 
             return !ContainsError(cRes);
         }
@@ -156,7 +156,9 @@ namespace GarnoNia
         private string GetSubstring(string tFullString, string tStart, string tEnd)
         {
             int StartTag = tFullString.IndexOf(tStart) + tStart.Length;
-            int EndTag = tFullString.IndexOf(tEnd) - StartTag;
+            if (StartTag < tStart.Length) return string.Empty; // no such field, e.g. an empty artist list
+            int EndTag = tFullString.IndexOf(tEnd, StartTag) - StartTag;
+            if (EndTag < 0) return string.Empty;
             string cRetString = tFullString.Substring(StartTag, EndTag);
             return cRetString;
         }

@@ -64,7 +64,7 @@ namespace GarnoNia
         ~cXBMCSurfaceController()
         {
             mSurfaceWorkerStopWorking = true;
-            while (!mSurfaceWorkerFinished)
+            while (!mSurfaceWorkerFinished && mSurfaceWorker.IsBusy)
                 Thread.Sleep(10);
         }
 
