@@ -1,7 +1,9 @@
 using System;
 using System.Collections.Generic;
 using System.Net.Http;
+using System.Text.Json;
 using BravaTia.JSON_RPC;
+using GarravanInterface_DataModel.JSON;
 using Xunit;
 
 namespace GarravanInterface.Tests
@@ -57,6 +59,15 @@ namespace GarravanInterface.Tests
             Assert.Equal(new List<string> { "\"Range\"" }, tRequest.Params);
 
             Assert.Null(JSONHelper.JsonRequest("/jsonrpc/?request={\"jsonrpc\": \"2.0\", \"method\": \"OBC.Get\", \"params\": {\"Property\":\"Range\"}}"));
+        }
+
+        [Fact]
+        public void JSONAction_ResultWithQuotesStaysOneJsonString()
+        {
+            string tResponse = null;
+            new JSONAction((tMethode, tParams) => "say \"hi\" \\ " + tParams, x => { }, "OBC", x => tResponse = x)
+                .CheckRequest(new JSONRequest("", "OBC", "Get", new List<string> { "Range" }, 3));
+            Assert.Equal("say \"hi\" \\ Range", JsonDocument.Parse(tResponse).RootElement.GetProperty("result").GetString());
         }
     }
 }

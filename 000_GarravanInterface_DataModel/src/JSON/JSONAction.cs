@@ -1,4 +1,5 @@
 using System;
+using System.Web;
 using GarravanInterface_DataModel.Enum;
 
 namespace GarravanInterface_DataModel.JSON
@@ -24,7 +25,7 @@ namespace GarravanInterface_DataModel.JSON
         {
             var tResult = _methode(jsonRequest.Methode, string.Join(",", jsonRequest.Params).Replace("\"", ""));
             _writeLogFile(new LogMessage(string.Format("{0}.{1} --> '{2}'", ClassName, jsonRequest.Methode, tResult), eLogLvl.DEBUG, typeof(JSONAction) + ".CheckRequest"));
-            _sendResponse(string.Format("{{\"jsonrpc\": \"2.0\", \"result\": \"{0}\", \"id\": {1}}}", tResult, jsonRequest.Id));
+            _sendResponse(string.Format("{{\"jsonrpc\": \"2.0\", \"result\": \"{0}\", \"id\": {1}}}", HttpUtility.JavaScriptStringEncode(tResult), jsonRequest.Id));
         }
     }
 }
