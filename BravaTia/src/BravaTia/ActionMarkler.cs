@@ -401,7 +401,7 @@ namespace BravaTia
                 if (XMLHelper.ChildExists(conditionNode, "IBusMessage"))
                 {
                     HandleConfig(XMLHelper.FirstChild(conditionNode, "IBusMessage", ref node), "IBusMessage", node);
-                    if (GetConditionFromFromXMLNode(node, ref tCondition))
+                    if (GetConditionFromXMLNode(node, ref tCondition))
                     {
                         tConditionList.Add(tCondition);
                     }
@@ -428,7 +428,7 @@ namespace BravaTia
             return false;
         }
 
-        private bool GetConditionFromFromXMLNode(XmlNode tIBusMessageNode, ref Condition tCondition)
+        private bool GetConditionFromXMLNode(XmlNode tIBusMessageNode, ref Condition tCondition)
         {
             iIBusMessage tIBusMessage = null;
 

@@ -77,15 +77,14 @@ namespace BravaTia
             WriteLogFile(new LogMessage("Start Logger --> new Thread", eLogLvl.detailiert, "BravaTia.cLog.const"));
 
             //Check Logfile von openbmv vorhanden
-            const string ConfigPath = "/home/GarravanInterface/Log/";
-            var configFilePath = $"{ConfigPath}openbm-gateway.log";
-            if (File.Exists(configFilePath))
+            var openBmLogFilePath = $"{_logFilePath}openbm-gateway.log";
+            if (File.Exists(openBmLogFilePath))
             {
-                var openbmvSize = new FileInfo(configFilePath);
-                if (openbmvSize.Length > 2097152) //2Mb
+                var openBmLogFile = new FileInfo(openBmLogFilePath);
+                if (openBmLogFile.Length > 2097152) //2Mb
                 {
-                    openbmvSize.Delete();
-                    File.Create(configFilePath).Dispose();
+                    openBmLogFile.Delete();
+                    File.Create(openBmLogFilePath).Dispose();
                 }
             }
 
@@ -165,8 +164,7 @@ namespace BravaTia
                 }
                 catch (Exception ex)
                 {
-                    const string logPath = "/home/GarravanInterface/Log/";
-                    var filePath = $"{logPath}Kata.log";
+                    var filePath = $"{_logFilePath}Kata.log";
 			        File.AppendAllText(filePath, $"from mWorker_DoWork Log Message {ex.Message} Inner: {ex.InnerException}Callstack: {ex.StackTrace}{Environment.NewLine}");
                 }
             }

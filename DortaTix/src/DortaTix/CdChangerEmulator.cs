@@ -62,7 +62,7 @@ namespace DortaTix
 
                 _carIsUnlocked = value;
 
-                _handleCarLockStateState();
+                _handleCarLockState();
             }
         }
 
@@ -220,9 +220,9 @@ namespace DortaTix
             DoJob(State(0, false), true);
         }
 
-        private void _handleCarLockStateState()
+        private void _handleCarLockState()
         {
-            var GENERAL_INFO = CLASS_NAME + "._handleCarLockStateState";
+            var GENERAL_INFO = CLASS_NAME + "._handleCarLockState";
             if (CarIsUnlocked && !CdChangerOnline)
             {
                 FireOnNewLogMessage(new LogMessage("Car Unlocked --> restart Communication", eLogLvl.Warn,

@@ -8,8 +8,8 @@ namespace DortaTix
     {
         public static byte[] ToOpenBMMessage(iIBusMessage tIBusMessage, byte prioByte5 = 0, byte prioByte6 = 0)
         {
-            var intPayload = new List<byte>();
-            var OpenBmHeader = new List<byte>();
+            var openBmHeader = new List<byte>();
+            var openBmMessage = new List<byte>();
 
             byte src = tIBusMessage.Src;
             byte dst = tIBusMessage.Dst;
@@ -18,28 +18,28 @@ namespace DortaTix
             byte payloadLength = Convert.ToByte(data.Count);
 
 
-            intPayload.Add(src);
-            intPayload.Add(dst);
-            intPayload.Add(payloadLength);
-            intPayload.Add(0);
-            intPayload.Add(prioByte5);
-            intPayload.Add(prioByte6);
-            intPayload.Add(0);
-            intPayload.Add(0);
+            openBmHeader.Add(src);
+            openBmHeader.Add(dst);
+            openBmHeader.Add(payloadLength);
+            openBmHeader.Add(0);
+            openBmHeader.Add(prioByte5);
+            openBmHeader.Add(prioByte6);
+            openBmHeader.Add(0);
+            openBmHeader.Add(0);
 
 
-            foreach (var item in intPayload)
+            foreach (var item in openBmHeader)
             {
-                OpenBmHeader.Add(item);
+                openBmMessage.Add(item);
             }
 
 
             foreach (var item in data)
             {
-                OpenBmHeader.Add(item);
+                openBmMessage.Add(item);
             }
 
-            return OpenBmHeader.ToArray();
+            return openBmMessage.ToArray();
         }
 
         public static iIBusMessage GetMessageFromOpenHeader(byte[] tOpenBMHeader)

@@ -18,7 +18,7 @@ namespace BravaTia.JSON_RPC
         {
             if(writeLogFile == null)
             {
-                throw new ArgumentNullException("writeLofFile");
+                throw new ArgumentNullException("writeLogFile");
             }
            
             CLASS_NAME = typeof(JSONServer).ToString();
