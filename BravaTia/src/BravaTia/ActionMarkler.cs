@@ -319,7 +319,7 @@ namespace BravaTia
 
                         if (HandleConfig(int.TryParse(node.InnerText, out timeToWait), "timeToWait", timeToWait))
                         {
-                            tJobList.Add(new JobWait(workingInfo, Convert.ToInt32(node.InnerText)));
+                            tJobList.Add(new JobWait(workingInfo, timeToWait));
                         }
                         else
                         {

@@ -13,7 +13,6 @@ namespace BravaTia
         private readonly ConcurrentQueue<LogMessage> mLogMessageQueue;
         private readonly System.ComponentModel.BackgroundWorker mWorker;
         private bool _semaphoreWriteLogText;
-        private bool _semaphoreAddLogText;
         private string _logFilePath;
         private string _logFileName;
         private eLogLvl mLogLvl = eLogLvl.detailiert;

@@ -335,8 +335,8 @@ namespace BravaTia
                         break;
 
                     case eTelegram.SpeedIsSending:
-                        Config.Speed = Convert.ToInt32(tTempMes.Data[1] * 2);
-                        Config.Velocity = Convert.ToInt32(tTempMes.Data[2] * 100);
+                        Config.Speed = tTempMes.Data[1] * 2;
+                        Config.Velocity = tTempMes.Data[2] * 100;
                         break;
 
                     case eTelegram.KeyOff:
@@ -401,7 +401,7 @@ namespace BravaTia
             if (tStatus)
                 WriteLogFile(new LogMessage(@"DONE - Set Date", eLogLvl.DEBUG, tClassName));
             else
-                WriteLogFile(new LogMessage(string.Format("Error Set Date. --> Try next Time"), eLogLvl.ERROR, tClassName));
+                WriteLogFile(new LogMessage("Error Set Date. --> Try next Time", eLogLvl.ERROR, tClassName));
         }
 
      

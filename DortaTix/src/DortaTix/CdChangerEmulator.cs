@@ -319,7 +319,6 @@ namespace DortaTix
             while (_recievedIBusMessages.TryDequeue(out msg))
             {
                 if (msg.TelegramEnum == eTelegram.CdcCdStandby ||
-                    msg.TelegramEnum == eTelegram.CdcCdStandby ||
                     msg.TelegramEnum == eTelegram.CdcCdPlay ||
                     msg.TelegramEnum == eTelegram.CdcCdStop ||
                     msg.TelegramEnum == eTelegram.CdcCdNext ||
@@ -713,20 +712,18 @@ namespace DortaTix
         {
             var GENERAL_INFO = CLASS_NAME + ".Alive";
 
-            var s = GENERAL_INFO;
             var messages = new List<JobSendMessage>();
             var l = new List<byte>();
             l.Add(0x02);
             l.Add(0x00);
             iIBusMessage message = new IBusMessage(eIbusController.KBM, eIbusController.MID, l);
-            messages.Add(new JobSendMessage(message, "Alive", s, ePrio.Low));
+            messages.Add(new JobSendMessage(message, "Alive", GENERAL_INFO, ePrio.Low));
             return messages;
         }
 
         private List<JobSendMessage> M7F1Answer()
         {
             var GENERAL_INFO = CLASS_NAME + ".M7F1Answer";
-            var s = GENERAL_INFO;
             var messages = new List<JobSendMessage>();
             var l = new List<byte>();
             l.Add(0x39);
@@ -738,7 +735,7 @@ namespace DortaTix
             l.Add(0x07);
             l.Add(0x99);
             iIBusMessage message = new IBusMessage(eIbusController.KBM, eIbusController.GM, l);
-            messages.Add(new JobSendMessage(message, "M7F1 answer", s, ePrio.Low));
+            messages.Add(new JobSendMessage(message, "M7F1 answer", GENERAL_INFO, ePrio.Low));
             return messages;
         }
 
@@ -748,7 +745,6 @@ namespace DortaTix
         {
             var GENERAL_INFO = CLASS_NAME + ".State";
 
-            var s = GENERAL_INFO;
             var messages = new List<JobSendMessage>();
             var l = new List<byte>();
             string plStr = "";
@@ -776,7 +772,7 @@ namespace DortaTix
                 _trackCounter = 1;
             }
             iIBusMessage message = new IBusMessage(eIbusController.KBM, eIbusController.GM, l);
-            messages.Add(new JobSendMessage(message, plStr, s, ePrio.Low));
+            messages.Add(new JobSendMessage(message, plStr, GENERAL_INFO, ePrio.Low));
             return messages;
         }
 
@@ -784,13 +780,12 @@ namespace DortaTix
         {
             var GENERAL_INFO = CLASS_NAME + ".Init";
 
-            var s = GENERAL_INFO;
             var messages = new List<JobSendMessage>();
             var l = new List<byte>();
             l.Add(0x02);
             l.Add(0x01);
             iIBusMessage message = new IBusMessage(eIbusController.KBM, eIbusController.GM, l);
-            messages.Add(new JobSendMessage(message, "Init CdChanger", s, ePrio.Low));
+            messages.Add(new JobSendMessage(message, "Init CdChanger", GENERAL_INFO, ePrio.Low));
             return messages;
         }
 

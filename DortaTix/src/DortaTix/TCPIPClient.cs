@@ -28,7 +28,6 @@ namespace DortaTix
         private System.Timers.Timer _openBMAliveTimer;
         private Action _restartOpenBMServer;
         private TcpClient _tcpClient;
-        private TcpListener _tcpListener;
         private BackgroundWorker _worker;
         private string CLASS_NAME;
         private bool mSemaphoreReconnect;
@@ -269,7 +268,7 @@ namespace DortaTix
                 }
                 if (_iBusMessage is IBusMessage)
                 {
-                    var _nMsg = new AsyncIBusMessageResult(_netorkStream, _iBusMessage, (int) _rMsg.Buffer[2], "");
+                    var _nMsg = new AsyncIBusMessageResult(_netorkStream, _iBusMessage, _rMsg.Buffer[2], "");
                     
                     if (_nMsg.NumberOfBytesToRead == -1)
                     {

@@ -1,4 +1,3 @@
-using System.Security.Cryptography;
 using GarravanInterface_DataModel.Enum;
 
 namespace GarnoNia

@@ -31,9 +31,7 @@ namespace GarnoNia
             HttpWebRequest cHttpRequest = null;
             string cAnswer = default(string);
 
-            var cXBMC_IP = Config.XBMCAddress;
-            var cXBMC_Port = Config.XBMCPort;
-            var cRequest = String.Format("http://{0}:{1}/jsonrpc?request=", cXBMC_IP, cXBMC_Port);
+            var cRequest = String.Format("http://{0}:{1}/jsonrpc?request=", Config.XBMCAddress, Config.XBMCPort);
             cRequest = cRequest + "{\"jsonrpc\": \"2.0\", \"method\": ";
             cRequest = cRequest + tControl;
 
@@ -56,7 +54,7 @@ namespace GarnoNia
                 {
                     cHttpRequest.Method = "GET";
                     WriteLogFile(new LogMessage("Try Request async: " + cRequest, eLogLvl.DEBUG, "GarnoNia.cXBMC_Communicator.Request"));
-                    cHttpRequest.BeginGetResponse(new AsyncCallback(HandleRecievedData), cHttpRequest);
+                    cHttpRequest.BeginGetResponse(HandleRecievedData, cHttpRequest);
                 }
             }
             catch (Exception ex) when (ex is WebException || ex is IOException)
