@@ -131,7 +131,7 @@ namespace DortaTix
 
         #endregion
 
-        #region 
+        #region Connect
 
         private void Reconnect()
         {
