@@ -193,7 +193,6 @@ namespace BravaTia
             {
                 if (logMessage.LogText.Length == 0)
                 {
-                    _semaphoreWriteLogText = false;
                     return;
                 }
 

@@ -46,7 +46,6 @@ namespace GarnoNia
                     using (var cSr = new StreamReader(cHttpResponse.GetResponseStream(), Encoding.UTF8))
                     {
                         cAnswer = cSr.ReadToEnd();
-                        cHttpResponse.Close();
                     }
                     WriteLogFile(new LogMessage("Done Request sync, got: " + cAnswer, eLogLvl.GOOD, "GarnoNia.cXBMC_Communicator.Request"));
                 }
